@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ZUpdater
+{
+    public partial class App : Application
+    {
+    }
+}
