@@ -208,6 +208,7 @@ namespace ZUpdater
 
         private void button1_Click(object sender, RoutedEventArgs e)
         {
+            Engine.SpeichereEinstellungen();
             Engine.DetectState();
         }
 

@@ -87,6 +87,7 @@ namespace ZUpdater
             Installer = new Thread(InstallProc);
 
             // Updates vorbereiten
+            Updates.Columns.Add("Installieren", Type.GetType("System.Boolean"));
             Updates.Columns.Add("ID", Type.GetType("System.Int32"));
             Updates.Columns.Add("Name", Type.GetType("System.String"));
             Updates.Columns.Add("URL", Type.GetType("System.String"));
@@ -96,7 +97,6 @@ namespace ZUpdater
             Updates.Columns.Add("Titel", Type.GetType("System.String"));
             Updates.Columns.Add("Version", Type.GetType("System.String"));
             Updates.Columns.Add("Beschreibung", Type.GetType("System.String"));
-            Updates.Columns.Add("Installieren", Type.GetType("System.Boolean"));
             Updates.Columns.Add("Ziel", Type.GetType("System.String"));
             Updates.Columns.Add("Datei", Type.GetType("System.String"));
 
@@ -495,6 +495,8 @@ namespace ZUpdater
 
         public void Install()
         {
+            Downloader = new Thread(DownloadProc);
+            Installer = new Thread(InstallProc);
             Downloader.Start();
             Installer.Start();
 
@@ -546,7 +548,7 @@ namespace ZUpdater
                 {
                     MessageBox.Show("Die Datei „" + T.Item1 + "“ konnte nicht heruntergeladen werden. Bitte stellen sie sicher, dass der Downloadlink in der Datei „Quellen.xml“ korrekt ist und dass eine Verbindung zum Internet besteht.", "Download fehlgeschlagen");
                     T = DownloadQueue.Pop();
-                    break;
+                    continue;
                 }
                 InstallQueue.Push(new Tuple<string, DataRow>(Filename, T.Item3));
                 OnDownloaded(this, null);
@@ -643,6 +645,11 @@ namespace ZUpdater
             Installer.Abort();
         }
         ~ZUpdaterEngine()
+        {
+            SpeichereEinstellungen();
+        }
+
+        public void SpeichereEinstellungen()
         {
             XmlDocument S = new XmlDocument();
             try
