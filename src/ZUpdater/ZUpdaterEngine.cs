@@ -133,7 +133,8 @@ namespace ZUpdater
                     try
                     {
                         Process.Start(p);
-                        return;
+                        GC.SuppressFinalize(this); // Einstellungen noch nicht gelesen: Status.xml nicht überschreiben
+                        Environment.Exit(0); // die Instanz mit Administratorrechten übernimmt
                     }
                     catch
                     {
@@ -323,7 +324,7 @@ namespace ZUpdater
 
                     if (s.Length > 2 && s[0] == 'c' && s[1] == 'd') // ist .zip
                     {
-                        s = s.Replace("cd", "A"); // Internen Namen zusammensetzen
+                        s = "A" + s.Substring(2); // Internen Namen zusammensetzen
 
                         foreach (DataRow DR in Updates.Rows)
                         {
@@ -347,6 +348,7 @@ namespace ZUpdater
                         }
                     }
                 }
+                r.Close();
                 foreach (DataRow DR in erase_afterwards)
                 {
                     DR.Delete();
