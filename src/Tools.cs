@@ -41,11 +41,11 @@ internal class Tools
     public class WebClient : System.Net.WebClient
     {
         private bool Success = true;
-        private bool Finished;
+        private volatile bool Finished;
         protected override void OnDownloadFileCompleted(AsyncCompletedEventArgs e)
         {
-            Finished = true;
             Success = !e.Cancelled && e.Error == null;
+            Finished = true;
         }
 
         public void DownloadFileSync(string url, string fileName)
@@ -101,7 +101,9 @@ internal class Tools
         }
         proc.Start();
         proc.WaitForExit();
-        return (proc.ExitCode == 0);
+        bool success = (proc.ExitCode == 0);
+        proc.Dispose();
+        return success;
     }
 
     public static bool ExecuteZADAndWait(string Filename, string ZusiDir, bool stumm)
@@ -115,7 +117,9 @@ internal class Tools
         }
         proc.Start();
         proc.WaitForExit();
-        return (proc.ExitCode == 0);
+        bool success = (proc.ExitCode == 0);
+        proc.Dispose();
+        return success;
     }
 
     public static List<string> UnpackZip(string Archive, string Path)
