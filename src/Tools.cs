@@ -142,7 +142,6 @@ internal class Tools
     }
     public static void RenameFile(string Filename, string newFilename)
     {
-        FileInfo file = new FileInfo(Filename);
-        file.MoveTo(newFilename);
+        new FileInfo(Filename).MoveTo(newFilename);
     }
 }

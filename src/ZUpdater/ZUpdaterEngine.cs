@@ -151,7 +151,7 @@ namespace ZUpdater
             fs.Seek(0x116, SeekOrigin.Begin); // Position 0x116 informiert darüber, ob Zusi.exe mit Unterstützung für 4gb Arbeitsspeicher vortiert ist. (00 = Nein, 20 = Ja)
             byte c = BR.ReadByte();
             fs.Close();
-            is4G = (c & 0x20) != 0 ? true : false;
+            is4G = (c & 0x20) != 0;
         }
         public void Setze4G(bool value)
         {
